@@ -319,7 +319,7 @@ internal static class LordaVik
         string hote = "", origine = null, secret = null;
         foreach (string ligne in lignes)
         {
-            if (ligne.StartsWith("X-LordaVik:", StringComparison.OrdinalIgnoreCase)) secret = ligne.Substring(13).Trim();
+            if (ligne.StartsWith("X-LordaVik:", StringComparison.OrdinalIgnoreCase)) secret = ligne.Substring(11).Trim();
             else if (ligne.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) Int32.TryParse(ligne.Substring(15).Trim(), out longueur);
             else if (ligne.StartsWith("Host:", StringComparison.OrdinalIgnoreCase)) hote = ligne.Substring(5).Trim().ToLowerInvariant();
             else if (ligne.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase)) origine = ligne.Substring(7).Trim().ToLowerInvariant();
