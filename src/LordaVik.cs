@@ -591,7 +591,7 @@ internal static class LordaVik
                 // F5 reconnect and reset arretPrevu to MaxValue first. If /absence was called
                 // within the last 2 minutes, the stop waits until that moment instead.
                 if (Interlocked.Decrement(ref pagesOuvertes) <= 0)
-                    arretPrevu = DateTime.Now < partieSurTwitch ? partieSurTwitch : DateTime.Now.AddSeconds(3);
+                    arretPrevu = DateTime.Now < partieSurTwitch ? partieSurTwitch : DateTime.Now.AddSeconds(DELAI_ARRET_S);
             }
             return;
         }
@@ -601,7 +601,7 @@ internal static class LordaVik
             // A close only schedules the stop when no stream is still open and no Twitch grace
             // period is running.
             if (pagesOuvertes <= 0 && DateTime.Now >= partieSurTwitch)
-                arretPrevu = DateTime.Now.AddSeconds(3);
+                arretPrevu = DateTime.Now.AddSeconds(DELAI_ARRET_S);
             Repondre(flux, "204 No Content", "text/plain", new byte[0], null);
             return;
         }
